@@ -1,0 +1,4 @@
+using Newtonsoft.Json;
+namespace LormeTra {
+ public sealed class RegistrationAck {public int status{get;set;}}
+}
