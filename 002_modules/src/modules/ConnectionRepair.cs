@@ -13,7 +13,7 @@ using System.Windows.Forms;
 namespace RsaStartupFix {
     public static class ConnectionRepair {
         const BindingFlags Flags = BindingFlags.Instance|BindingFlags.Static|BindingFlags.Public|BindingFlags.NonPublic;
-        const string ProbeAddress = "8.8.8.8";
+        static readonly string ProbeAddress = System.Configuration.ConfigurationManager.AppSettings["ProbeAddress"]??"8.8.8.8";
         const int ProbeTimeoutMs = 3000;
         static int probeIntervalMs=30000;
         static int connectionTimeoutMs=30000;
