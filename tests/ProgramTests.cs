@@ -183,10 +183,11 @@ namespace LormeTra.Tests {
   }
 
   [Fact] public void LogGetsTheDaysLines(){
+   string log=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ToolPrintRsa","Logs","startup-"+DateTime.Now.ToString("yyyyMMdd")+".log");
+   if(File.Exists(log))File.Delete(log);
    var form=Open(null);
    WaitFor(form,"Chưa nhập mã shop");
    Close(form);
-   string log=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ToolPrintRsa","Logs","startup-"+DateTime.Now.ToString("yyyyMMdd")+".log");
    var deadline=DateTime.UtcNow.AddSeconds(5);
    while(!File.ReadAllText(log).Contains("Recovery worker stopped; no further checks or reconnects.")&&DateTime.UtcNow<deadline)Thread.Sleep(100);
    string text=File.ReadAllText(log);

@@ -36,7 +36,6 @@ namespace LormeTra {
     var gate=MouseGate.Install(this);FormClosed+=(a,b)=>gate.Dispose();
     ConnectionRepair.Connect(this);timer_Status.Start();
    };
-   FormClosed+=(_,__)=>timer_Status.Stop();
   }
   void ConfigSocket(){
    var current=new SocketIO(new Uri(ConfigurationManager.AppSettings["ServerUrl"]));
