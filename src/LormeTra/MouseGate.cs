@@ -32,8 +32,8 @@ namespace LormeTra {
     filter.Roots.Remove(form);
     if(filter.Roots.Count==0){
      filter.Stop();
-    Application.RemoveMessageFilter(filter);
-    activeFilter=null;
+     Application.RemoveMessageFilter(filter);
+     activeFilter=null;
     }
     filter=null;
    }
@@ -54,9 +54,9 @@ namespace LormeTra {
     if(code>=0&&IsAction((int)message.ToInt64())&&!OfflineIdentity.IsPrinterSettingsAllowed()){
      MouseData e=(MouseData)Marshal.PtrToStructure(data,typeof(MouseData));
      if(IsOurWindow(e.Window)){
-      IntPtr captured=GetCapture()
-      ;if(captured!=IntPtr.Zero&&IsOurWindow(captured))ReleaseCapture()
-     ;return new IntPtr(1);
+      IntPtr captured=GetCapture();
+      if(captured!=IntPtr.Zero&&IsOurWindow(captured))ReleaseCapture();
+      return new IntPtr(1);
      }
     }
     return CallNextHookEx(hook,code,message,data);
@@ -77,14 +77,14 @@ namespace LormeTra {
    }
    public bool PreFilterMessage(ref Message message){
     if(OfflineIdentity.IsPrinterSettingsAllowed())return false;
-    int code=message.Msg
-    ;bool action=IsAction(code)&&(code!=0x7B||message.LParam!=new IntPtr(-1))
-    ;bool release=code==0x101||code==0x105
-    ;if(!action&&!release)return false
-    ;if(!IsOurWindow(message.HWnd))return false;
-    IntPtr captured=GetCapture()
-    ;if(captured!=IntPtr.Zero&&IsOurWindow(captured))ReleaseCapture()
-    ;return action;
+    int code=message.Msg;
+    bool action=IsAction(code)&&(code!=0x7B||message.LParam!=new IntPtr(-1));
+    bool release=code==0x101||code==0x105;
+    if(!action&&!release)return false;
+    if(!IsOurWindow(message.HWnd))return false;
+    IntPtr captured=GetCapture();
+    if(captured!=IntPtr.Zero&&IsOurWindow(captured))ReleaseCapture();
+    return action;
    }
   }
  }
