@@ -1,4 +1,3 @@
-using Newtonsoft.Json;
 namespace LormeTra {
  public sealed class RegistrationAck {public int status{get;set;}}
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -108,7 +107,7 @@ namespace RsaStartupFix {
             try{return (bool)socket.GetType().GetProperty("Connected").GetValue(socket,null);}catch(Exception){return false;}
         }
         static object Field(Form form,string name){return form.GetType().GetField(name,Flags).GetValue(form);}
-        async static Task<T> UIAsync<T>(Form form,Func<T> action,System.Threading.CancellationToken token) {
+        async static Task<T> UIAsync<T>(Form form,Func<T> action,CancellationToken token) {
             token.ThrowIfCancellationRequested();
             if(form.IsDisposed||form.Disposing)throw new OperationCanceledException(token);
             if(!form.InvokeRequired)return action();
@@ -125,11 +124,11 @@ namespace RsaStartupFix {
                 return await completion.Task.ConfigureAwait(false);
             }
         }
-        static Task UIAsync(Form form,Action action,System.Threading.CancellationToken token) {
+        static Task UIAsync(Form form,Action action,CancellationToken token) {
             return UIAsync(form,()=>{action();return true;},token);
         }
         static void Status(Form form,string text){var label=Field(form,"lbl_Status") as Control;if(label!=null)label.Text=text;}
-        static async Task<bool> PingInternetAsync(System.Threading.CancellationToken token) {
+        static async Task<bool> PingInternetAsync(CancellationToken token) {
             using(var ping=new Ping()) {
                 try {
                     var reply=ping.SendPingAsync(IPAddress.Parse(ProbeAddress),ProbeTimeoutMs);
@@ -150,7 +149,7 @@ namespace RsaStartupFix {
             task.ContinueWith(t=>{var ignored=t.Exception;},TaskContinuationOptions.OnlyOnFaulted);
         }
 
-        static async Task<bool> ProbeAsync(System.Threading.CancellationToken token) {
+        static async Task<bool> ProbeAsync(CancellationToken token) {
             var operation=probe(token);
             var completed=await Task.WhenAny(operation,Task.Delay(ProbeTimeoutMs,token)).ConfigureAwait(false);
             if(!ReferenceEquals(completed,operation)) {
@@ -186,7 +185,7 @@ namespace RsaStartupFix {
                 var options=current.GetType().GetProperty("Options").GetValue(current,null);
                 SetOption(options,"Reconnection",false);SetOption(options,"ConnectionTimeout",TimeSpan.FromMilliseconds(connectionTimeoutMs));
                 var disconnect=current.GetType().GetEvent("OnDisconnected");
-                if(disconnect!=null){System.EventHandler<string> handler=(_,reason)=>{
+                if(disconnect!=null){EventHandler<string> handler=(_,reason)=>{
                         if(state.Closing||!ReferenceEquals(state.Socket,current))return;
                         state.Registered=false;Log("Socket disconnected: "+reason);Signal(state);
                     };disconnect.AddEventHandler(current,handler);}
