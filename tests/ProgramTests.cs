@@ -191,7 +191,7 @@ namespace LormeTra.Tests {
    var deadline=DateTime.UtcNow.AddSeconds(5);
    while(!File.ReadAllText(log).Contains("Recovery worker stopped; no further checks or reconnects.")&&DateTime.UtcNow<deadline)Thread.Sleep(100);
    string text=File.ReadAllText(log);
-   Assert.Contains("Recovery v20: independent 30-second network monitor",text);
+   Assert.Contains("Recovery: independent 30-second network monitor",text);
    Assert.Contains("Network monitor: online.",text);
    Assert.Contains("Recovery worker stopped; no further checks or reconnects.",text);
   }

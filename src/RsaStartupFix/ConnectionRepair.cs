@@ -62,7 +62,7 @@ namespace RsaStartupFix {
                 form.Disposed+=(_,__)=>Stop(state);
                 state.Worker=Task.Run(()=>RunAsync(form,state));
                 state.Monitor=Task.Run(()=>MonitorAsync(state));
-                Log("Recovery v20: independent 30-second network monitor; no scheduled server retries.");
+                Log("Recovery: independent 30-second network monitor; no scheduled server retries.");
             }
         }
         static void Stop(State state) {
